@@ -1,6 +1,5 @@
 #nullable enable
 
-using Ipf.Types;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -31,6 +31,10 @@ namespace Ipf
         /// Config data.
         /// </summary>
         CONFIG,
+        /// <summary>
+        /// Alias of <see cref="EVENT"/>: notification data.
+        /// </summary>
+        NOTIFICATION = EVENT,
     }
 
     /// <summary>

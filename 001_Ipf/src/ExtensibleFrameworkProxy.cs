@@ -1,4 +1,3 @@
-using Ipf.Types;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;

@@ -59,19 +59,19 @@ namespace Ipf
         /// <summary>
         /// Executes a method corresponding to a given path and command.
         /// </summary>
-        /// <param name="path">PW tree node path.</param> <param name="command">An array containing the command object.</param>
+        /// <param name="path">PW tree node path.</param> <param name="commandObject">An array containing the command object.</param>
         /// <returns>A Json object.</returns>
         /// <exception cref="IpfException">Thrown if the parameter is invalid, or the IPF has failed to get the node. Check the contents of Message parameter.</exception>
-        JObject ExecuteCommand(string path, JObject command);
+        JObject ExecuteCommand(string path, JObject commandObject);
 
         /// <summary>
         /// Registers a Callback event for specified node type.
         /// </summary>
         /// <param name="path">PW tree node path.</param> <param name="cb">A Callback Event Handler</param> 
         /// <param name="context">Optional event context (default value is nullptr).</param> 
-        /// <param name="event_settings">Optional event setting (default value is nullptr).</param> 
+        /// <param name="eventData">Optional event setting (default value is nullptr).</param> 
         /// <exception cref="IpfException">Thrown if the parameter is invalid, or the IPF has failed to get the node. Check the contents of Message parameter.</exception>
-        void RegisterEvent(string path, EventCallbackDelegate cb, IntPtr context = default(IntPtr), JObject event_settings = null);
+        void RegisterEvent(string path, EventCallbackDelegate cb, IntPtr context = default(IntPtr), JObject eventData = null);
 
         /// <summary>
         /// Unregisters a Callback event for specified node type.

@@ -1,6 +1,5 @@
 #nullable enable
 
-using Ipf.Types;
 using System;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;

@@ -1,6 +1,5 @@
 #nullable enable
 
-using Ipf.Types;
 using System;
 using System.Collections.Generic;
 

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace Intel.Ipf.CoreLib
 {
     /// <summary>
@@ -37,5 +39,38 @@ namespace Intel.Ipf.CoreLib
         /// The IPF Sdk version
         /// </summary>
         public string SdkVersion { get; set; }       
+
+        /// <summary>
+        /// Converts these options into the session information the native IPF core takes
+        /// </summary>
+        public IpfSessionInfo ToC()
+        {
+            return new IpfSessionInfo
+            {
+                revision = Revision,
+                appName = AppName,
+                appVersion = AppVersion,
+                appDescription = AppDescription,
+                appIntro = AppIntro,
+                serverAddr = ServerAddr,
+                sdkVersion = SdkVersion
+            };
+        }
+    }
+
+    /// <summary>
+    /// Native session information; the IPF core fills in <see cref="sdkVersion"/>
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+    public class IpfSessionInfo
+    {
+        public uint revision;
+        public string appName;
+        public string appVersion;
+        public string appDescription;
+        public string appIntro;
+        public string serverAddr;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
+        public string sdkVersion;
     }
 }

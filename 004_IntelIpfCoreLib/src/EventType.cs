@@ -721,7 +721,79 @@ namespace Intel.Ipf.CoreLib
         /// Notifies the registration for events from a client that the client has disconnected
         /// </summary>
         [IpfTypeAttribute(IpfDataType.UINT32)]
-        SESSION_DISCONNECTED = 10000
+        SESSION_DISCONNECTED = 10000,
+
+        /// <summary>
+        /// Alias of <see cref="OS_BATTERY_PERCENT_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        PlatformBatteryRemainingCapacityChanges = OS_BATTERY_PERCENT_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="BIOMETRIC_PRESENCE_SENSOR_STATUS_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        BIOMETRIC_PRESENCE_SENSOR_STATUS_CHANGE = BIOMETRIC_PRESENCE_SENSOR_STATUS_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="BIOMETRIC_PRESENCE_SENSOR_INSTANCE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        BIOMETRIC_PRESENCE_SENSOR_CHANGE = BIOMETRIC_PRESENCE_SENSOR_INSTANCE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="OS_USER_INTERACTION_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        ContextHIDPresence = OS_USER_INTERACTION_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="ONLOOKER_SENSOR_HUMAN_COUNT_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        ContextBiometric = ONLOOKER_SENSOR_HUMAN_COUNT_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="OS_POWER_SOURCE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        PlatformPowerSource = OS_POWER_SOURCE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="BIOMETRIC_PRESENCE_SENSOR_DISTANCE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        SensorProximity = BIOMETRIC_PRESENCE_SENSOR_DISTANCE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="EXTERNAL_MONITOR_CONNECTION_STATE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        MonitorState = EXTERNAL_MONITOR_CONNECTION_STATE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="OS_SCREEN_STATE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        ScreenState = OS_SCREEN_STATE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="SENSOR_USER_PRESENCE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        FaceUI = SENSOR_USER_PRESENCE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="SESSION_STATE_CHANGED"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        SessionStateChanged = SESSION_STATE_CHANGED,
+
+        /// <summary>
+        /// Alias of <see cref="BIOMETRIC_PRESENCE_SENSOR_WAKE"/> under the name the core uses
+        /// </summary>
+        [IpfTypeAttribute(IpfDataType.UINT32)]
+        WakeOnApproach = BIOMETRIC_PRESENCE_SENSOR_WAKE
     }
 
 

@@ -429,5 +429,35 @@ namespace Intel.Ipf.CoreLib
         /// </summary>
         [CsType(typeof(string), false)]
         XML = 38,
+
+        /// <summary>
+        ///alias of <see cref="UINT32"/> under the name the core uses
+        /// </summary>
+        [CsType(typeof(uint), false)]
+        IPF_DATA_INT = UINT32,
+
+        /// <summary>
+        ///alias of <see cref="UINT32"/> under the name the core uses
+        /// </summary>
+        [CsType(typeof(uint), false)]
+        UNSIGNED_32 = UINT32,
+
+        /// <summary>
+        ///alias of <see cref="UINT32"/> under the name the core uses
+        /// </summary>
+        [CsType(typeof(uint), false)]
+        ipf_uint32 = UINT32,
+
+        /// <summary>
+        ///alias of <see cref="UINT32"/> under the name the core uses
+        /// </summary>
+        [CsType(typeof(uint), false)]
+        UnsignedLong = UINT32,
+
+        /// <summary>
+        ///alias of <see cref="UINT32"/> under the name the core uses
+        /// </summary>
+        [CsType(typeof(uint), false)]
+        IpfBaseTypeStringAnsi = UINT32,
     }
 }
