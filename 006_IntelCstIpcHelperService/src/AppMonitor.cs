@@ -38,19 +38,19 @@ namespace Intel.Cst.Ipc.HelperService
     public void Init()
     {
       logger.LogDebug("Helper service is available for an application check.");
-      ipcClient.SendHelperServiceNotification(Ipc.NotificationType.ApplicationChanged);
+      ipcClient.SendHelperServiceNotification(NotificationType.ApplicationChanged);
     }
     
     private void OnApplicationAdded(object source, FileSystemEventArgs e)
     {
       logger.LogTrace("Addition to the application directory detected.");
-      ipcClient.SendHelperServiceNotification(Ipc.NotificationType.ApplicationChanged);
+      ipcClient.SendHelperServiceNotification(NotificationType.ApplicationChanged);
     }
 
     private void OnApplicationRemoved(object source, FileSystemEventArgs e)
     {
       logger.LogTrace("Removal from the application directory detected.");
-      ipcClient.SendHelperServiceNotification(Ipc.NotificationType.ApplicationChanged);
+      ipcClient.SendHelperServiceNotification(NotificationType.ApplicationChanged);
     }
   }
 }

@@ -391,7 +391,7 @@ namespace Intel.Cst.Ipc.HelperService
   
       audioStreamSession.SetAudioStreamActive(targetStreamActive);
       // The state is sent as the bool's text, "True" or "False".
-      ipcClient.SendHelperServiceNotification(Ipc.NotificationType.AudioActivityChanged, targetStreamActive.ToString());
+      ipcClient.SendHelperServiceNotification(NotificationType.AudioActivityChanged, targetStreamActive.ToString());
     }
 
   }

@@ -18,7 +18,7 @@ namespace Intel.Cst.Ipc.HelperService
       CreateHostBuilder(args).RunConsoleAsync().GetAwaiter().GetResult();
     }
 
-    private static IHostBuilder CreateHostBuilder(string[] args) =>
+    internal static IHostBuilder CreateHostBuilder(string[] args) =>
       Host.CreateDefaultBuilder(args)
         .ConfigureLogging(ConfigureLogging)
         .ConfigureServices(
@@ -26,15 +26,18 @@ namespace Intel.Cst.Ipc.HelperService
           {
             services.AddSingleton(typeof(IHelperServiceFileUtility), typeof(HelperServiceFileUtility));
 
-            // Provide windows or linux service locator
+            // Provide windows or linux service locator and audio monitor
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
               services.AddSingleton(typeof(IHelperServiceRegistryUtility), typeof(HelperServiceRegistryUtility));
               services.AddSingleton(typeof(IHelperServiceApplicationLocator), typeof(HelperServiceApplicationLocatorWindows));
+              services.AddSingleton(typeof(IAudioMonitor), typeof(AudioMonitorWindows));
+              services.AddSingleton(typeof(IMMDeviceEnumeratorFactory), typeof(MMDeviceEnumeratorFactory));
             }
             else
             {
               services.AddSingleton(typeof(IHelperServiceApplicationLocator), typeof(HelperServiceApplicationLocatorLinux));
+              services.AddSingleton(typeof(IAudioMonitor), typeof(AudioMonitorLinux));
             }
             
             services.AddSingleton(typeof(ICommandHandler), typeof(HelperServiceWorker));
@@ -42,11 +45,7 @@ namespace Intel.Cst.Ipc.HelperService
             services.AddIpcHelperService();
 
             services.AddSingleton(typeof(IAppMonitor), typeof(AppMonitor));
-            // The Windows audio monitor is registered on every platform; AudioMonitorLinux is not
-            // used here.
-            services.AddSingleton(typeof(IAudioMonitor), typeof(AudioMonitorWindows));
             services.AddSingleton(typeof(IAudioStreamSession), typeof(AudioStreamSession));
-            services.AddSingleton(typeof(IMMDeviceEnumeratorFactory), typeof(MMDeviceEnumeratorFactory));
             services.AddSingleton(typeof(IAppDirectoryWatcher), typeof(AppDirectoryWatcher));
             services.AddHostedService<HelperService>();
           }

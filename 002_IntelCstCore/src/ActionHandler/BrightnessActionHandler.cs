@@ -8,7 +8,6 @@ using Intel.Cst.Core.Action;
 using Intel.Cst.Core.QueryHandler;
 using Intel.Cst.Core.EventSource;
 using Intel.Cst.Core.EventSource.NonIpf;
-using Intel.Cst.Core.QuerySource;
 using Intel.Cst.Core.SensorEvent;
 using Intel.Cst.Core.Util;
 using Intel.Cst.Core.Query;

@@ -48,7 +48,7 @@ namespace Intel.Cst.Core.ActionHandler
             {
                 // Return code 3000 is treated as "variable did not exist", so clearing an absent
                 // setting is logged only at trace level, yet still returns false.
-                if (e.ReturnCode == 3000)
+                if (e.Code == 3000)
                 {
                     logger.LogTrace("{ClassName}.{MethodName}() Variable {Key} did not exist! Did not change anything", nameof(DataVaultClearActionHandler), nameof(SendAction), actionToTake.key);
                 }

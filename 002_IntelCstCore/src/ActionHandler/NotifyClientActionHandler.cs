@@ -39,8 +39,8 @@ namespace Intel.Cst.Core.ActionHandler
         private readonly ConcurrentDictionary<ErrorType, EventType> errorToEventMap =
             new()
             {
-                { ErrorType.EnableFailed, EventType.EnablingEventTriggerFailed },
-                { ErrorType.DisableFailed, EventType.DisablingEventTriggerFailed }
+                [ErrorType.EnableFailed] = EventType.EnablingEventTriggerFailed,
+                [ErrorType.DisableFailed] = EventType.DisablingEventTriggerFailed
             };
         /// <summary>
         /// These events are sent even during connected standby and are never cached.

@@ -55,14 +55,14 @@ namespace Intel.Cst.Core.Conf
                 JsonConvert.SerializeObject(inputObject)) ?? throw new ArgumentException("Request must not be null!");
 
             FeatureType payloadFeature = (FeatureType) Enum.Parse(typeof(FeatureType),
-                request[PayloadType.Feature.ToString()].ToString() ?? throw new ArgumentException("Feature must be specified!"));
+                request[PayloadType.FeatureType.ToString()].ToString() ?? throw new ArgumentException("Feature must be specified!"));
             FeatureProperty payloadSetting = (FeatureProperty) Enum.Parse(typeof(FeatureProperty), 
-                request[PayloadType.Setting.ToString()].ToString() ?? throw new ArgumentException("FeatureProperty must be specified!")); 
+                request[PayloadType.FeatureProperty.ToString()].ToString() ?? throw new ArgumentException("FeatureProperty must be specified!")); 
             // With Newtonsoft.Json, primitive values come out as long, double, string or bool, and
             // nested objects or arrays as JObject or JArray. The value is passed on as it is.
-            object payloadValue = request[PayloadType.Value.ToString()];
+            object payloadValue = request[PayloadType.PropertyValue.ToString()];
             SettingsAccessType payloadAccessType = (SettingsAccessType)Enum.Parse(typeof(SettingsAccessType),
-                request[PayloadType.AccessType.ToString()].ToString() ?? throw new ArgumentException("SettingsAccessType must be specified!")); 
+                request[PayloadType.SettingsAccessType.ToString()].ToString() ?? throw new ArgumentException("SettingsAccessType must be specified!")); 
 
             await configUtility.SetOption(requestorUsername, payloadFeature, payloadSetting, payloadValue, payloadAccessType);
 
@@ -76,9 +76,9 @@ namespace Intel.Cst.Core.Conf
                 JsonConvert.SerializeObject(inputObject)) ?? throw new ArgumentException("Request must not be null!");
 
             FeatureType payloadFeature = (FeatureType) Enum.Parse(typeof(FeatureType),
-                request[PayloadType.Feature.ToString()].ToString() ?? throw new ArgumentException("Feature must be specified!"));
+                request[PayloadType.FeatureType.ToString()].ToString() ?? throw new ArgumentException("Feature must be specified!"));
             SettingsAccessType payloadAccessType = (SettingsAccessType)Enum.Parse(typeof(SettingsAccessType),
-                request[PayloadType.AccessType.ToString()].ToString() ?? throw new ArgumentException("SettingsAccessType must be specified!"));
+                request[PayloadType.SettingsAccessType.ToString()].ToString() ?? throw new ArgumentException("SettingsAccessType must be specified!"));
             
             object options = await configUtility.GetOptions(requestorUsername, payloadFeature, payloadAccessType);
 

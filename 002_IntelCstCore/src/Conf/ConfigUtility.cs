@@ -1,7 +1,5 @@
 using Intel.Cst.Client;
-using Intel.Cst.Client.Ipc;
 using Intel.Cst.Core.Action;
-using Intel.Cst.Core.Conf.FileManipulation;
 using Intel.Cst.Core.Feature;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

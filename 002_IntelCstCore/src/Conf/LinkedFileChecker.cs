@@ -43,6 +43,13 @@ internal class LinkedFileChecker : ILinkedFileChecker
     /// <returns>file type is hard link</returns>
     public bool IsFileHardLinked(FileInfo activeFile)
     {
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        {
+            // kernel32 exists only on Windows; elsewhere the link count comes from stat. File.Exists
+            // is used rather than activeFile.Exists, whose cached answer FileManager reads later.
+            return File.Exists(activeFile.FullName) && new Mono.Unix.UnixFileInfo(activeFile.FullName).LinkCount > 1;
+        }
+
         // Opening read-only with read sharing; if the file cannot be opened the method reports no
         // hard link.
         using (var safeFileHandle1 = CreateFile(activeFile.FullName, FileAccess.Read, FileShare.Read, nint.Zero, FileMode.Open, FileAttributes.Archive, nint.Zero))

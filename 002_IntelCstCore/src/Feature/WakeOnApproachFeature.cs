@@ -92,6 +92,16 @@ internal class WakeOnApproachFeature : BaseFeature
             return anOptions;
         }
 
+        public void SetFromClientFeatureSetting(FeatureSetting settings)
+        {
+            throw new NotSupportedException();
+        }
+
+        public Tuple<bool, string> Validate()
+        {
+            throw new NotSupportedException();
+        }
+
         public void Normalize()
         {
             // Only the percentage needs normalizing, because the boolean settings have no invalid
@@ -322,8 +332,8 @@ internal class WakeOnApproachFeature : BaseFeature
 
             using (CallbackContainer callbackContainer = new CallbackContainer(loggerFactory))
             {
-                using ISubscription<Options> optionsSubscription = options.GetChangeListener(FeatureName);
-                using ISubscription<AppOptions> appOptionsSubscription = appOptions.GetChangeListener(FeatureName);
+                using ISubscription<Options> optionsSubscription = options.GetChangeListener();
+                using ISubscription<AppOptions> appOptionsSubscription = appOptions.GetChangeListener();
 
                 callbackContainer.AddCallback(appOptionsSubscription.Reader, HandleAppOptionsChange);
                 callbackContainer.AddCallback(optionsSubscription.Reader, HandleOptionsChange);
@@ -401,6 +411,7 @@ internal class WakeOnApproachFeature : BaseFeature
             try
             {
                 currentState.WakeOnLowBattery = newOptions.WakeOnLowBattery;
+                currentState.LowBatteryRemainingPercentageLimit = (uint)newOptions.LowBatteryRemainingPercentageLimit;
                 // The configuration is read again through the provider instead of using
                 // newOptions. OkToWake also reads the provider, so both steps see the same values.
                 await RefreshSensorSubscription(options.GetConfig(), stoppingToken);

@@ -8,15 +8,12 @@ using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 using Intel.Cst.Core.EventSource;
 
-using Intel.Cst.Core.Comms;
-using Intel.Cst.Core.Ipc;
 using Intel.Cst.Ipc;
 using Intel.Cst.Client;
 using Intel.Cst.Core.ActionHandler;
 using Intel.Cst.Core.Action;
 using Intel.Cst.Core.Conf;
 using System.Threading.Channels;
-using static Intel.Cst.Core.Conf.ConfigProvider;
 using System.Globalization;
 using Intel.Cst.Core.Bus;
 

@@ -8,6 +8,13 @@ namespace Intel.Cst.Core.Util
         NotAttentive,
         Disengaged,
         Attentive,
-        Invalid
+        Invalid,
+
+        /// <summary>
+        /// Face-data names of the same values: a face reported as looking at the screen with low
+        /// or high confidence.
+        /// </summary>
+        LowConfidence = Disengaged,
+        HighConfidence = Attentive
     }
 }

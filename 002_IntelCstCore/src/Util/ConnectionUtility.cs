@@ -99,7 +99,7 @@ internal class ConnectionUtility: IConnectionUtility, IHostedService
         // Exiting IPF command loop due to session being disconnected
         if (resp == null) {
             // resp is still null only when every attempt ended in a session disconnect.
-            throw new IpfException("Unable to connect to IPF! Session was repeatedly disconnected and couldn't be restored.", IpfReturnCodes.SESSION_DISCONNECT);
+            throw new IpfException("Unable to connect to IPF! Session was repeatedly disconnected and couldn't be restored.", (long)IpfReturnCodes.SESSION_DISCONNECT);
         }
         return resp;
     }

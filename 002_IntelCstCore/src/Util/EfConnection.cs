@@ -1,5 +1,4 @@
 using System.Reflection;
-using IpfEfClient = global::Ipf.IpfEfClient;
 using IIpfEfClient = global::Ipf.IIpfEfClient;
 using Newtonsoft.Json.Linq;
 using Intel.Cst.Core.EventSource;

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Intel.Cst.Core.Monitoring.Components;
 using Intel.Cst.Core.Query;
 using Intel.Cst.Core.QueryHandler;
 using Microsoft.Extensions.Logging;

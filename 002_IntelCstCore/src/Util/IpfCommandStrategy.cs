@@ -22,15 +22,15 @@ internal class IpfCommandConfiguration<TReq, TRsp>
     /// <param name="commandName">Name of the command</param>
     /// <param name="ipfCoreCommandConfiguration">IPF-Core configuration of the command</param>
     /// <param name="ipfEfCommandConfiguration">IPF-EF configuration of the command</param>
-    public IpfCommandConfiguration(string commandName, IpfCoreCommandConfiguration<TReq, TRsp> ipfCoreCommandConfiguration,
+    public IpfCommandConfiguration(string name, IpfCoreCommandConfiguration<TReq, TRsp> ipfCoreCommandConfiguration,
         IpfEfCommandConfiguration<TReq, TRsp> ipfEfCommandConfiguration)
     {
         // Whitespace-only names are rejected as well as null or empty ones, yet both cases raise
         // ArgumentNullException rather than ArgumentException.
-        if (string.IsNullOrWhiteSpace(commandName)) {
-            throw new ArgumentNullException(nameof(commandName));
+        if (string.IsNullOrWhiteSpace(name)) {
+            throw new ArgumentNullException(nameof(name));
         }
-        CommandName = commandName;
+        CommandName = name;
         // Neither configuration is null-checked, so callers can pass null for a framework they do
         // not use.
         this.IpfCoreCommandConfiguration = ipfCoreCommandConfiguration;

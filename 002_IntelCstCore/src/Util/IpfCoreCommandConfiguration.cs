@@ -22,15 +22,15 @@ namespace Intel.Cst.Core.Util
         public Func<TD, IpfData, TR> OutputDataMarshaler { get; private init; }
 
         public IpfCoreCommandConfiguration(
-            Func<TD, string> coreSdkCommandSupplier, 
-            Func<TD, IpfData> inputDataMarshaler, 
-            Func<TD, IpfData> outputDataFormat, 
-            Func<TD, IpfData, TR> outputDataMarshaler)
+            Func<TD, string> ipfCommandStringGetter, 
+            Func<TD, IpfData> ipfDataPreParser, 
+            Func<TD, IpfData> ipfDataPostParser, 
+            Func<TD, IpfData, TR> ipfDataParseException)
         {
-            CoreSdkCommandSupplier = coreSdkCommandSupplier ?? throw new ArgumentNullException(nameof(coreSdkCommandSupplier));
-            InputDataMarshaler = inputDataMarshaler ?? throw new ArgumentNullException(nameof(inputDataMarshaler));
-            OutputDataFormat = outputDataFormat ?? throw new ArgumentNullException(nameof(outputDataFormat));
-            OutputDataMarshaler = outputDataMarshaler ?? throw new ArgumentNullException(nameof(outputDataMarshaler));
+            CoreSdkCommandSupplier = ipfCommandStringGetter ?? throw new ArgumentNullException(nameof(ipfCommandStringGetter));
+            InputDataMarshaler = ipfDataPreParser ?? throw new ArgumentNullException(nameof(ipfDataPreParser));
+            OutputDataFormat = ipfDataPostParser ?? throw new ArgumentNullException(nameof(ipfDataPostParser));
+            OutputDataMarshaler = ipfDataParseException ?? throw new ArgumentNullException(nameof(ipfDataParseException));
         }
     }
 }

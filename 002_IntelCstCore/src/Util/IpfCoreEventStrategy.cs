@@ -71,7 +71,7 @@ internal class IpfCoreEventStrategy<T> : IpfEventStrategy
 
             // If this throws, no callback is attached and CreateAsync faults without returning an
             // instance.
-            ipfStream = await connectionUtility.RegisterForEvents(ipfCoreEventType);
+            ipfStream = await connectionUtility.RegisterForEvents(ipfCoreEventType, logType);
             callbackContainer!.AddCallback(ipfStream.Reader(), EventCallback);
 
             logger.LogTrace("{ClassName}.{MethodName}() Subscribed to IPF event {IpfCoreEventType}", logType,

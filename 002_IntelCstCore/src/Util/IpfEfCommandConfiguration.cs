@@ -22,18 +22,18 @@ namespace Intel.Cst.Core.Util
         public Version MinimumEfVersion { get; private init; }
 
         public IpfEfCommandConfiguration(
-            string efSdkCommandPath,
-            string efCommand,
-            Func<TD, JObject> inputDataMarshaler,
-            Func<TD, JToken, TR> outputDataMarshaler, IpfEfExecutionType executionType, Version minimumEfVersion)
+            string extensionPath,
+            string command,
+            Func<TD, JObject> jsonPayloadGetter,
+            Func<TD, JToken, TR> ipfExecutionResultGetter, IpfEfExecutionType executionType, Version version)
         {
             // Empty and whitespace-only paths are rejected as well as null.
-            if (string.IsNullOrWhiteSpace(efSdkCommandPath))
+            if (string.IsNullOrWhiteSpace(extensionPath))
             {
-                throw new ArgumentNullException(nameof(efSdkCommandPath));
+                throw new ArgumentNullException(nameof(extensionPath));
             }
 
-            this.EfSdkCommandPath = efSdkCommandPath;
+            this.EfSdkCommandPath = extensionPath;
 
             // Rejects integers cast to the enum that match no defined member, before the strategy
             // factory ever sees them.
@@ -43,14 +43,14 @@ namespace Intel.Cst.Core.Util
             }
 
             this.ExecutionType = executionType;
-            OutputDataMarshaler = outputDataMarshaler ?? throw new ArgumentNullException(nameof(outputDataMarshaler));
-            MinimumEfVersion = minimumEfVersion ?? throw new ArgumentNullException(nameof(minimumEfVersion)); ;
+            OutputDataMarshaler = ipfExecutionResultGetter ?? throw new ArgumentNullException(nameof(ipfExecutionResultGetter));
+            MinimumEfVersion = version ?? throw new ArgumentNullException(nameof(version)); ;
 
 
             if (executionType == IpfEfExecutionType.ExecuteCommand)
             {
-                InputDataMarshaler = inputDataMarshaler ?? throw new ArgumentNullException(nameof(inputDataMarshaler));
-                EfCommandName = efCommand ?? throw new ArgumentNullException(nameof(efCommand));
+                InputDataMarshaler = jsonPayloadGetter ?? throw new ArgumentNullException(nameof(jsonPayloadGetter));
+                EfCommandName = command ?? throw new ArgumentNullException(nameof(command));
                 // The early return skips the checks below, which apply only to GetNode and
                 // GetValue.
                 return;
@@ -58,15 +58,15 @@ namespace Intel.Cst.Core.Util
 
             // An input marshaler or command name given for GetNode or GetValue throws here rather
             // than being silently ignored.
-            if (inputDataMarshaler != null)
+            if (jsonPayloadGetter != null)
             {
-                throw new ArgumentException($"Input data marshaler not valid for execution type {executionType}", nameof(inputDataMarshaler));
+                throw new ArgumentException($"Input data marshaler not valid for execution type {executionType}", nameof(jsonPayloadGetter));
             }
 
 
-            if (efCommand != null)
+            if (command != null)
             {
-                throw new ArgumentException($"Command name not valid for execution type {executionType}", nameof(efCommand));
+                throw new ArgumentException($"Command name not valid for execution type {executionType}", nameof(command));
             }
         }
     }

@@ -462,7 +462,7 @@ namespace Intel.Cst.Client
         #endregion
 
         /// <summary>
-        /// Every FeatureType value must carry a SettingsAttribute, otherwise the cast yields null
+        /// Every FeatureType member, aliases included, must carry a SettingsAttribute, otherwise the cast yields null
         /// and reading SettingsClass throws, failing construction. The first generic
         /// JsonConvert.DeserializeObject overload is assumed to be the one taking a single string.
         /// </summary>
@@ -474,13 +474,13 @@ namespace Intel.Cst.Client
                 MemberInfo desribedEnumType = typeof(FeatureType).GetField((Enum.GetName(typeof(FeatureType), featureType)));
                 Type settingClassType = ((SettingsAttribute)desribedEnumType.GetCustomAttribute(typeof(SettingsAttribute))).SettingsClass;
 
-                settingsBinder.Add(featureType,
+                // Indexer, not Add: alias members repeat a value, and each alias names the same class.
+                settingsBinder[featureType] =
                        typeof(JsonConvert).GetMethods()
                        .Where(method => method.Name == "DeserializeObject")
                        .Where(method => method.IsGenericMethod)
                        .FirstOrDefault()
-                       .MakeGenericMethod(settingClassType)
-                       );
+                       .MakeGenericMethod(settingClassType);
             }
         }
 

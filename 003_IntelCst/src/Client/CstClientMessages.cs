@@ -67,7 +67,17 @@ namespace Intel.Cst.Client
         ExecuteCommandError,
         CommandNotFoundError,
         IpfUnavailable,
-        HelperServiceUnavailable
+        HelperServiceUnavailable,
+        None = Success,
+        EnableFailed = EnableError,
+        DisableFailed = DisableError,
+        IAL_EnableFailure = EnableError,
+        IAL_DisableFailure = DisableError,
+        DataUnavailable = CommandNotFoundError,
+        INTERNAL_ERROR = ExecuteCommandError,
+        SETTINGS_FILE_WRITE_ERROR = FileIOError,
+        IAL_ConfigFileDisappearedOrInvalidAccessException = FileIOError,
+        IAL_FeatureNotFoundException = BadRequest
     };
 
     /// <summary>
@@ -78,7 +88,9 @@ namespace Intel.Cst.Client
         ENABLE_SUCCESS,
         DISABLE_SUCCESS,
         NO_CHANGE,
-        UNKNOWN
+        UNKNOWN,
+        IAL_EnableSuccess = ENABLE_SUCCESS,
+        IAL_DisableSuccess = DISABLE_SUCCESS
     };
 
     /// <summary>
@@ -104,7 +116,27 @@ namespace Intel.Cst.Client
         EVENT_IPF_STARTED,
         EVENT_BIOMETRIC_SENSOR_STATUS_CHANGED,
         EVENT_HELPER_SERVICE_AVAILABLE,
-        EVENT_HUMAN_PRESENCE_CHANGED
+        EVENT_HUMAN_PRESENCE_CHANGED,
+        EnablingEventTriggerFailed,
+        DisablingEventTriggerFailed,
+        PolicyComplianceRequestFailure,
+        EnablingContinuousError,
+        DisablingContinuousError,
+        ComplianceStateChanged,
+        RequestFailure,
+        FeatureUnspecified = UNKNOWN,
+        External_Monitor = EVENT_EXTERNAL_MONITOR,
+        WalkAway = EVENT_WAL,
+        WAKE_ON_APPROACH_NOTIFICATION = EVENT_WOA,
+        BiometricPresence = EVENT_WOA,
+        Proximity = PROXIMITY,
+        FEATURE_ACTIVE = EVENT_ONLOOKER_DETECTED,
+        SNOOZE_COMPLETE = EVENT_SNOOZE_COMPLETE,
+        ADAPTIVE_DIMMING = EVENT_ADAPTIVE_DIMMING,
+        PrimaryFeatureCapabilityUpdate = EVENT_CST_CAPABILITY_CHANGED,
+        CapabilitiesChanged = EVENT_CST_CAPABILITY_CHANGED,
+        ExtendedFeatureCapabilityUpdate = EVENT_CST_EXTENDED_CAPABILITY_CHANGED,
+        Human_Presence_Status = EVENT_HUMAN_PRESENCE_CHANGED
     };
 
     /// <summary>
@@ -154,7 +186,37 @@ namespace Intel.Cst.Client
         TouchPauseScanEnabled,
         UseFaceAttention,
         IgnoreUserPresenceStatus,
-        OverrideVideoDimLevel
+        OverrideVideoDimLevel,
+        Enable = FeatureEnabled,
+        WALEnabled = FeatureEnabled,
+        WOAEnabled = FeatureEnabled,
+        EnableTouchPauseScan = FeatureEnabled,
+        EnableLockWithExternalMonitor = EnableWithExtMonitor,
+        WakeEnableExternalMonitor = EnableWithExtMonitor,
+        WakeLowBatteryThreshold = LowBatteryRemainingPercentageLimit,
+        WakeOnLowBatteryEnabled = WakeOnLowBattery,
+        TouchPauseScanInterval = WaitInterval,
+        UserBasedRefreshRateWaitInterval = WaitInterval,
+        AdaptiveDimmingFeatureEnabled = FeatureEnabled,
+        AdaptiveDimmingEnableWithExternalMonitor = EnableWithExtMonitor,
+        AdaptiveDimmingDimTarget = DimTarget,
+        AdaptiveDimmingDimmingInterval = DimmingInterval,
+        AdaptiveDimmingDisengagedDimTarget = DisengagedDimTarget,
+        AdaptiveDimmingDisengagedDimWaitTime = DisengagedDimWaitTime,
+        AdaptiveDimmingNotPresentDimTarget = NotPresentDimTarget,
+        AdaptiveDimmingNotPresentDimWaitTime = NotPresentDimWaitTime,
+        AdaptiveDimmingEnableAudioMode = EnableAudioMode,
+        AdaptiveDimmingIgnoreHidInput = IgnoreHidInput,
+        AdaptiveDimmingPowerRequest = PowerRequest,
+        AdaptiveDimmingLowRefreshRateEnabled = LowRefreshRateEnabled,
+        AdaptiveDimmingZeroRefreshRateEnabled = ZeroRefreshRateEnabled,
+        AdaptiveDimmingTouchPauseScanEnabled = TouchPauseScanEnabled,
+        AdaptiveDimmingMispredictionFaceDetection = MispredictionFaceDetection,
+        AdaptiveDimmingMispredictionTimeWindow = MispredictionTimeWindow,
+        AdaptiveDimmingMisprediction1DimWaitTime = Misprediction1DimWaitTime,
+        AdaptiveDimmingMisprediction2DimWaitTime = Misprediction2DimWaitTime,
+        AdaptiveDimmingMisprediction3DimWaitTime = Misprediction3DimWaitTime,
+        AdaptiveDimmingMisprediction4DimWaitTime = Misprediction4DimWaitTime
     };
 
     /// <summary>
@@ -181,7 +243,20 @@ namespace Intel.Cst.Client
         [Settings(typeof(TouchPauseScanFeatures))]
         TOUCHPAUSESCAN,
         [Settings(typeof(UserBasedRefreshRateFeatures))]
-        USERBASEDREFRESHRATE
+        USERBASEDREFRESHRATE,
+        [Settings(typeof(LockFeatures))] WalkAwayLock = LOCK,
+        [Settings(typeof(WakeFeatures))] WakeOnApproach = WAKE,
+        [Settings(typeof(WakeFeatures))] WAKE_ON_APPROACH = WAKE,
+        [Settings(typeof(AppFeatures))] Application = APPLICATION,
+        [Settings(typeof(AppFeatures))] SystemHealth = APPLICATION,
+        [Settings(typeof(NoLockOnPresenceFeatures))] NoLockOnPresence = NOLOCKONPRESENCE,
+        [Settings(typeof(AdaptiveDimmingFeatures))] AdaptiveDimming = ADAPTIVEDIMMING,
+        [Settings(typeof(OnlookerDetectionFeatures))] OnlookerDetection = ONLOOKERDETECTION,
+        [Settings(typeof(OnlookerDetectionFeatures))] ONLOOKER_DETECTION = ONLOOKERDETECTION,
+        [Settings(typeof(TouchPauseScanFeatures))] TouchPauseScan = TOUCHPAUSESCAN,
+        [Settings(typeof(TouchPauseScanFeatures))] TOUCH_PAUSE_SCAN = TOUCHPAUSESCAN,
+        [Settings(typeof(UserBasedRefreshRateFeatures))] UserBasedRefreshRate = USERBASEDREFRESHRATE,
+        [Settings(typeof(UserBasedRefreshRateFeatures))] AdaptiveRefreshRate = USERBASEDREFRESHRATE
     };
 
     /// <summary>
@@ -214,7 +289,8 @@ namespace Intel.Cst.Client
         /// <summary>
         /// Ordinals 0, 1, 2 follow declaration order.
         /// </summary>
-        LOCAL, GLOBAL, RESERVED
+        LOCAL, GLOBAL, RESERVED,
+        Local = LOCAL, Global = GLOBAL, Reserved = RESERVED, SYSTEM = GLOBAL
     };
 
     #region IFeatureCallback
@@ -250,7 +326,9 @@ namespace Intel.Cst.Client
     	/// <summary>The user is present and is engaged with a face.</summary>
 	    FACE_ENGAGED,
     	/// <summary>The status is invalid. Check provider details for the specific error.</summary>
-    	INVALID = 99
+    	INVALID = 99,
+	    /// <summary>The user is present (and engaged).</summary>
+	    PRESENT = ENGAGED
     }
 
     public enum HumanPresenceStatusType

@@ -1,6 +1,4 @@
-using Intel.Cst.Logging;
 using Intel.Cst.Ipc;
-using Intel.Cst.Logging.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;

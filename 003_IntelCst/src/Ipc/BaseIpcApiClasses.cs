@@ -114,6 +114,7 @@ namespace Intel.Cst.Ipc
         Task SendMessageAsync(string username, UserClientGenericMessage theMessage);
         Task SendMessageAsync(UserClientRequestResponseMessage theMessage);
         Task SendMessageAsync(DebugMessage theMessage);
+        Task SendMessageAsync(HelperServiceCommandMessage theMessage);
         Task BroadcastMessageAsync(UserClientGenericMessage theMessage);
     }
 

@@ -27,10 +27,8 @@ namespace Intel.Cst.Ipc
         {
             this.logger = logger;
             this.messageBroker = messageBroker;
-            // Registered before ipcCaller is assigned, so a message routed during construction
-            // would find ipcCaller still null.
-            this.messageBroker.RegisterHelperServiceMessageHandler(this);
             this.ipcCaller = ipcCaller;
+            this.messageBroker.RegisterHelperServiceMessageHandler(this);
         }
 
         /// <summary>

@@ -33,7 +33,6 @@ namespace Intel.Cst.Ipc
         /// </summary>
         public async Task SendHelperServiceNotification(NotificationType notificationType, string notificationPayload = null)
         {
-            HelperServiceResponseMessage serverResponse = null;
             try
             {
                 HelperServiceNotificationMessage msg = new HelperServiceNotificationMessage(notificationType, notificationPayload);
@@ -55,22 +54,6 @@ namespace Intel.Cst.Ipc
             {
                 logger.LogError($"Error communicating with WELNOBEX service: {ex}");
                 throw new ErrorException(new Client.Error { ErrorType = ErrorType.HelperServiceCommandError, Description = "Failed to communicate with the WELNOBEX service" });
-            }
-
-            // serverResponse is never assigned after its null start, so once the send succeeds
-            // this branch is always taken.
-            if (serverResponse == null)
-            {
-                throw new ErrorException(new Client.Error
-                {
-                    ErrorType = ErrorType.HelperServiceCommandError,
-                    Description = "Null response received"
-                });
-            }
-
-            if (serverResponse.Status.ErrorType != ErrorType.Success)
-            {
-                throw new ErrorException(serverResponse.Status);
             }
         }
     }

@@ -27,10 +27,8 @@ namespace Intel.Cst.Ipc
         {
             this.logger = logger;
             this.messageBroker = messageBroker;
-            // Registered before notificationHandler is assigned, so a notification arriving during
-            // construction would find it null.
-            this.messageBroker.RegisterHelperServiceMessageHandler(this);
             this.notificationHandler = notificationHandler;
+            this.messageBroker.RegisterHelperServiceMessageHandler(this);
         }
 
         public async Task HandleMessageAsync(HelperServiceNotificationMessage request)

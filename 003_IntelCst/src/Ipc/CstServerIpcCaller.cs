@@ -48,7 +48,7 @@ namespace Intel.Cst.Ipc
         /// Only command messages may go out through this caller; any other request type throws
         /// before it reaches the proxy.
         /// </summary>
-        internal override async Task SendMessageToProxyAsync(RequestResponseBaseMessage request, CancellationToken token)
+        protected override async Task SendMessageToProxyAsync(RequestResponseBaseMessage request, CancellationToken token)
         {
             if (!MessageHelper.IsSubclassOrBase(typeof(HelperServiceCommandMessage), request.GetType()))
             {
@@ -61,7 +61,7 @@ namespace Intel.Cst.Ipc
         /// <summary>
         /// Left empty, so this caller does no post-processing of responses.
         /// </summary>
-        internal override void ProcessResponse(RequestResponseBaseMessage serverResponse)
+        protected override void ProcessResponse(RequestResponseBaseMessage serverResponse)
         {
 
         }

@@ -21,6 +21,10 @@ namespace Intel.Cst.Ipc
 
         void RegisterFeatureSuccessMessageHandler(IMessageHandler<FeatureSuccessMessage> handler);
         void RegisterFeatureErrorMessageHandler(IMessageHandler<FeatureErrorMessage> handler);
+
+        void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceNotificationMessage> handler);
+        void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceCommandResponseMessage> handler);
+        void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceCommandMessage> handler);
     }
 
 

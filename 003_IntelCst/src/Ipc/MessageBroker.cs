@@ -15,6 +15,9 @@ namespace Intel.Cst.Ipc
         private IMessageHandler<UserClientResponseMessage> responseMessageHandler = null;
         private IMessageHandler<FeatureSuccessMessage> featureSuccessMessageHandler = null;
         private IMessageHandler<FeatureErrorMessage> featureErrorMessageHandler = null;
+        private IMessageHandler<HelperServiceNotificationMessage> helperServiceNotificationMessageHandler = null;
+        private IMessageHandler<HelperServiceCommandResponseMessage> helperServiceCommandResponseMessageHandler = null;
+        private IMessageHandler<HelperServiceCommandMessage> helperServiceCommandMessageHandler = null;
         private readonly ILogger<MessageBroker> logger;
 
         public MessageBroker(ILogger<MessageBroker> logger)
@@ -90,6 +93,42 @@ namespace Intel.Cst.Ipc
             }
         }
 
+        public void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceNotificationMessage> handler)
+        {
+            if (null == helperServiceNotificationMessageHandler)
+            {
+                helperServiceNotificationMessageHandler = handler;
+            }
+            else
+            {
+                throw new Exception("Helper service notification message handler already registered!");
+            }
+        }
+
+        public void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceCommandResponseMessage> handler)
+        {
+            if (null == helperServiceCommandResponseMessageHandler)
+            {
+                helperServiceCommandResponseMessageHandler = handler;
+            }
+            else
+            {
+                throw new Exception("Helper service command response message handler already registered!");
+            }
+        }
+
+        public void RegisterHelperServiceMessageHandler(IMessageHandler<HelperServiceCommandMessage> handler)
+        {
+            if (null == helperServiceCommandMessageHandler)
+            {
+                helperServiceCommandMessageHandler = handler;
+            }
+            else
+            {
+                throw new Exception("Helper service command message handler already registered!");
+            }
+        }
+
         /// <summary>
         /// Dispatch is fire-and-forget: the handler's task is not awaited, and a fault is only
         /// logged through the OnlyOnFaulted continuation.
@@ -126,6 +165,21 @@ namespace Intel.Cst.Ipc
                      null != featureErrorMessageHandler)
             {
                 featureErrorMessageHandler.HandleMessageAsync(((FeatureErrorMessage) message)).ContinueWith((ex) => logger?.LogError($"Exception dispatching message: {ex.Exception?.Message}"), TaskContinuationOptions.OnlyOnFaulted);                
+            }
+            else if (MessageHelper.IsSubclassOrBase(typeof(HelperServiceNotificationMessage), messageType) &&
+                     null != helperServiceNotificationMessageHandler)
+            {
+                helperServiceNotificationMessageHandler.HandleMessageAsync(((HelperServiceNotificationMessage) message)).ContinueWith((ex) => logger?.LogError($"Exception dispatching message: {ex.Exception?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
+            }
+            else if (MessageHelper.IsSubclassOrBase(typeof(HelperServiceCommandResponseMessage), messageType) &&
+                     null != helperServiceCommandResponseMessageHandler)
+            {
+                helperServiceCommandResponseMessageHandler.HandleMessageAsync(((HelperServiceCommandResponseMessage) message)).ContinueWith((ex) => logger?.LogError($"Exception dispatching message: {ex.Exception?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
+            }
+            else if (MessageHelper.IsSubclassOrBase(typeof(HelperServiceCommandMessage), messageType) &&
+                     null != helperServiceCommandMessageHandler)
+            {
+                helperServiceCommandMessageHandler.HandleMessageAsync(((HelperServiceCommandMessage) message)).ContinueWith((ex) => logger?.LogError($"Exception dispatching message: {ex.Exception?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
             }
             else
             {

@@ -30,7 +30,11 @@ namespace Intel.Cst.Ipc
                 typeof(ExecuteCommandRequestMessage),
                 typeof(ExecuteCommandResponseMessage), 
                 typeof(SdkHandshakeRequestMessage), 
-                typeof(SdkHandshakeResponseMessage)
+                typeof(SdkHandshakeResponseMessage),
+                typeof(HelperServiceHelloMessage),
+                typeof(HelperServiceCommandMessage),
+                typeof(HelperServiceCommandResponseMessage),
+                typeof(HelperServiceNotificationMessage)
             };
         }
 

@@ -210,9 +210,9 @@ namespace Intel.Cst.Ipc
         {
             if (!pipeClient.IsConnected)
             {
-                // If the service's own pipe exists but this one is not connected, the limit of one
+                // If the helper pipe exists but this one is not connected, the limit of one
                 // connection is reported as the cause.
-                throw new NoConnectionException(namedPipeHelper.LocalNamedPipeExists("IntelCstServicePipe") ? "Max users limit exceeded, Please try again later." : "Service is not running.");
+                throw new NoConnectionException(namedPipeHelper.LocalNamedPipeExists("IntelCstHelperServicePipe") ? "Max users limit exceeded, Please try again later." : "Service is not running.");
             }
         }
     }

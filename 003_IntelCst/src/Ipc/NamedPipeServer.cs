@@ -268,8 +268,8 @@ namespace Intel.Cst.Ipc
 
                     Log(LogLevel.Trace, "Got message: $" + message);
                     BaseMessage receivedMessage = DeserializeMessage(message);
-                    // Only request messages are forwarded to the broker; other types are dropped
-                    // so clients cannot inject replies or events.
+                    // Requests, and the helper service's notifications and command responses, are
+                    // forwarded to the broker; other types are dropped so clients cannot inject events.
                     if (receivedMessage != null && MessageHelper.IsSubclassOrBase(typeof(UserClientRequestMessage), receivedMessage.GetType()))
                     {
                         try
@@ -296,6 +296,10 @@ namespace Intel.Cst.Ipc
                         {
                             Log(LogLevel.Error, $"Unable to parse request! {receivedMessage}");
                         }
+                    }
+                    else if (receivedMessage is HelperServiceNotificationMessage || receivedMessage is HelperServiceResponseMessage)
+                    {
+                        messageReceivedCallback(receivedMessage);
                     }
                     else
                     {

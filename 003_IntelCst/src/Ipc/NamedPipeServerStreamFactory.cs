@@ -45,7 +45,8 @@ namespace Intel.Cst.Ipc
                 throw new NotImplementedException();
             }
 
-            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxConnections, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            // Message mode is not supported on Unix sockets; messages are lines, so bytes suffice.
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, maxConnections, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
 
         /// <summary>

@@ -6,6 +6,8 @@ namespace Intel.Cst.Ipc
         /// These numbers are what travels on the wire, so values must not be renumbered.
         /// </summary>
         NewApplicationInstalled = 1,
-        AudioStreamReceived = 2
+        AudioStreamReceived = 2,
+        ApplicationChanged = NewApplicationInstalled,
+        AudioActivityChanged = AudioStreamReceived
     }
 }

@@ -4,19 +4,22 @@ using System.Threading.Tasks;
 namespace Intel.Cst.Ipc
 {
     /// <summary>
-    /// Splits server traffic between the user-client transport and the debug transport.
+    /// Splits server traffic between the user-client, debug and helper service transports.
     /// </summary>
     internal class ServerMessageProxy : IServerMessageProxy
     {
 
         private readonly IServerMessageTransport<NamedPipeAppMessageTransport> userClientMessageTransport;
         private readonly IServerMessageTransport<DebugServiceMessageTransport> debugServiceMessageTransport;
+        private readonly IServerMessageTransport<NamedPipeHelperServiceMessageTransport> helperServiceMessageTransport;
         
         public ServerMessageProxy(IServerMessageTransport<NamedPipeAppMessageTransport> userClientMessageTransport,
-            IServerMessageTransport<DebugServiceMessageTransport> debugServiceMessageTransport)
+            IServerMessageTransport<DebugServiceMessageTransport> debugServiceMessageTransport,
+            IServerMessageTransport<NamedPipeHelperServiceMessageTransport> helperServiceMessageTransport)
         {
             this.userClientMessageTransport = userClientMessageTransport;
             this.debugServiceMessageTransport = debugServiceMessageTransport;
+            this.helperServiceMessageTransport = helperServiceMessageTransport;
         }
         
         public async Task SendMessageAsync(UserClientRequestResponseMessage theMessage)
@@ -53,6 +56,14 @@ namespace Intel.Cst.Ipc
         public async Task SendMessageAsync(DebugMessage theMessage)
         {
             await debugServiceMessageTransport.SendMessageAsync(theMessage);
+        }
+
+        /// <summary>
+        /// Commands go to the helper service, which holds the only connection of its pipe.
+        /// </summary>
+        public async Task SendMessageAsync(HelperServiceCommandMessage theMessage)
+        {
+            await helperServiceMessageTransport.SendMessageAsync(theMessage).ConfigureAwait(false);
         }
     }
 }

@@ -2,7 +2,6 @@ using Intel.Cst.Client;
 using Intel.Cst.Core.Action;
 using Intel.Cst.Core.Aggregator;
 using Intel.Cst.Core.Bus;
-using Intel.Cst.Core.Bus.Event;
 using Intel.Cst.Core.Feature.Components;
 using Intel.Cst.Ipc;
 using Microsoft.Extensions.Hosting;

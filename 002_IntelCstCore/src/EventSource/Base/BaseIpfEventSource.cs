@@ -31,7 +31,7 @@ internal abstract class BaseIpfEventSource<T> : BaseEventSource<T> where T : Abs
         try
         {
             // Stored so ReleaseCallbacks can dispose it; it stays null if subscribing fails.
-            ipfStream = await connectionUtility.RegisterForEvents(EventType);
+            ipfStream = await connectionUtility.RegisterForEvents(EventType, GetType().Name);
             newCallbackContainer.AddCallback(ipfStream.Reader(), EventCallback);
         }
         catch (UnauthorizedAccessException e)

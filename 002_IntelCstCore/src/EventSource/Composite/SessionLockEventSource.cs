@@ -1,6 +1,5 @@
 using Intel.Cst.Core.Bus;
 using Intel.Cst.Core.EventSource.Base;
-using Intel.Cst.Core.EventSource.Common.Models;
 using Intel.Cst.Core.SensorEvent;
 using Intel.Cst.Core.Util;
 

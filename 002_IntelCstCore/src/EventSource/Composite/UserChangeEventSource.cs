@@ -1,7 +1,6 @@
 using Intel.Cst.Core.Bus;
 using Intel.Cst.Core.Conf;
 using Intel.Cst.Core.EventSource.Base;
-using Intel.Cst.Core.EventSource.Common.Models;
 using Intel.Cst.Core.SensorEvent;
 using Intel.Cst.Core.Util;
 using Intel.Ipf.CoreLib;

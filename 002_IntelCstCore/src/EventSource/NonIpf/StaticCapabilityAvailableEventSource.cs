@@ -50,7 +50,7 @@ class StaticCapabilityAvailableEventSource<T> : BaseEventSource<HardwareCapabili
             // Disconnection notifications are ignored.
             if (ipfConnected)
             {
-                var newStaticCapability = await builder.Build();
+                var newStaticCapability = await builder.Build(CancellationToken.None);
                 staticCapability = newStaticCapability;
 
                 // unregister ourselves

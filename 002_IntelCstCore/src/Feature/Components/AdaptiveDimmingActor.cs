@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using static Intel.Cst.Core.Feature.Components.AdaptiveDimmingFeature;
+using static Intel.Cst.Core.Feature.AdaptiveDimmingFeature;
 using Intel.Cst.Client;
 using Intel.Cst.Core.Util;
 using Intel.Cst.Core.Action;

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Intel.Cst.Core.SensorEvent.HumanPresenceEvent;
+using static Intel.Cst.Core.SensorEvent.HumanPresenceEvent;
 using Intel.Cst.Core.Util;
 using Microsoft.Extensions.Logging;
 

@@ -22,7 +22,7 @@ public abstract class BaseFeatureState : IFeatureState
     /// Fire-and-forget: observers run without being awaited, and a faulted notification is only
     /// logged, never rethrown to the property setter that triggered it.
     /// </summary>
-    protected void NotifyOnChange(string field)
+    protected void NotifyOnChange([System.Runtime.CompilerServices.CallerMemberName] string field = "")
     {
         // With no observers supplied, as in copies built by GetCopy, nothing is invoked and no
         // continuation is attached.

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using static Intel.Cst.Core.Feature.Components.OnlookerDetectionFeature;
+using static Intel.Cst.Core.Feature.OnlookerDetectionFeature;
 
 namespace Intel.Cst.Core.Feature.Components
 {

@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using static Intel.Cst.Core.Feature.Components.WalkAwayLockFeature;
+using static Intel.Cst.Core.Feature.WalkAwayLockFeature;
 
 namespace Intel.Cst.Core.Feature.Components
 {

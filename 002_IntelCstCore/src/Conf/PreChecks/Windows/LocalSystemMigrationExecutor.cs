@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Intel.Cst.Core.Util;
 using Intel.Cst.Core.Util.Registry;
-using Intel.Cst.Core.Enums;
 using System.Runtime.Versioning;
 
 namespace Intel.Cst.Core.Conf.PreChecks.Windows;

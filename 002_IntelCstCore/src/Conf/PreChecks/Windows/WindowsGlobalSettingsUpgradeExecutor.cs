@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Intel.Cst.Core.Enums;
 using Intel.Cst.Core.Util;
 using Intel.Cst.Core.Util.Registry;
 

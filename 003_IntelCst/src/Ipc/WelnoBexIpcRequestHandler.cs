@@ -1,0 +1,9 @@
+namespace Intel.Cst.Ipc
+{
+    /// <summary>
+    /// Service-side handler of user client requests.
+    /// </summary>
+    interface WelnoBexIpcRequestHandler
+    {
+    }
+}
