@@ -5,6 +5,7 @@ using Intel.Cst.Core.Conf.PreChecks.Linux;
 using Intel.Cst.Ipc;
 using Intel.Cst.Core.IpcHandler;
 using System.Runtime.InteropServices;
+using Intel.Cst.Core.Util;
 using Intel.Cst.Core.Util.Registry;
 using Intel.Cst.Core.Util.PowerConfig;
 using Microsoft.Extensions.Logging;
@@ -34,6 +35,10 @@ internal static class ServiceCollectionConfExtensions
             services.AddSingleton(typeof(IUserUtility), typeof(WindowsUserUtility));
             services.AddSingleton(typeof(IPreCheckFactory), typeof(WindowsPreCheckFactory));
             services.AddSingleton(typeof(IConfigDirectoryManager), typeof(WindowsConfigDirectoryManager));
+            services.AddSingleton(typeof(IWindowsTerminalServicesProxy), typeof(WindowsTerminalServicesProxy));
+            services.AddSingleton(typeof(IFileOperationHelper), typeof(FileOperationHelper));
+            services.AddSingleton(typeof(IWindowsServiceControlManagerProxy), typeof(WindowsServiceControlManagerProxy));
+            services.AddSingleton(typeof(IServiceController), typeof(WindowsServiceController));
         }
         else
         {
