@@ -92,7 +92,14 @@ public static class Program
         services.AddSingleton<IConnectionMonitor>(sp => sp.GetRequiredService<Connection>());
         services.AddSingleton<ConnectionUtility>();
         services.AddSingleton<IConnectionUtility>(sp => sp.GetRequiredService<ConnectionUtility>());
-        services.AddHostedService(sp => sp.GetRequiredService<ConnectionUtility>());
+        services.AddHostedService(sp =>
+        {
+            // The static capability sources learn of the IPF connection from their constructors,
+            // so they are made before the connection starts.
+            sp.GetRequiredService<IEventSource<HardwareCapabilityAvailableEvent<PanelCapabilities>>>();
+            sp.GetRequiredService<IEventSource<HardwareCapabilityAvailableEvent<SensorCapabilities>>>();
+            return sp.GetRequiredService<ConnectionUtility>();
+        });
         services.AddIpfEf();
         services.AddSingleton<IIpfCommandStrategyFactory, IpfEfCommandStrategyFactory>();
         services.AddSingleton<IIpfEventStrategyFactory, IpfEventStrategyFactory>();

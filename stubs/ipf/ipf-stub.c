@@ -6,7 +6,7 @@
  *
  * The platform's state is a text file that a person edits while the service runs: its path is
  * IPF_STUB_STATE (default /tmp/ipf-stub.state), read when the library starts (IpfCore_Init,
- * IpfCreate). One "KEY = VALUE" a line, '#' starts a comment:
+ * IpfCreate) and at each new core session. One "KEY = VALUE" a line, '#' starts a comment:
  *   connect = 0                    IpfCore_SessionConnect's return code (1001 refuses the client)
  *   sdk_version = 2.2.10000        SDK version given by IpfCore_SessionCreate and GetProperties("")
  *   111 = 1                        event code = uint
@@ -246,6 +246,7 @@ void IpfCore_Exit(void)
 uint64_t IpfCore_SessionCreate(session_info_t *info)
 {
     char version[VAL_LEN];
+    start();
     if (info && get_value("sdk_version", version)) copy(info->sdkVersion, version, sizeof info->sdkVersion);
     return __sync_add_and_fetch(&next_session, 1);
 }

@@ -28,12 +28,17 @@ public class ConnectionTests
     [Fact]
     public async Task RefusedConnectStopsRetrying()
     {
-        IpfStubFiles.UseNew("connect = 1001\n");
+        var statePath = IpfStubFiles.UseNew("connect = 1001\n");
         await using var connection = new Connection(null, null);
 
         await connection.Start().WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.False(connection.ConnectionAllowed());
         Assert.False(connection.IpfConnectionActive);
+
+        // The refusal holds for the whole process until a later connect is accepted.
+        File.WriteAllText(statePath, "connect = 0\n");
+        await connection.Start().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(connection.ConnectionAllowed());
     }
 }

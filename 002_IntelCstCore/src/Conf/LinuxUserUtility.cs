@@ -31,8 +31,10 @@ internal class LinuxUserUtility : IUserUtility
     {
         try
         {
-            // No active session (e.g. at the login screen) gives an empty name, as on Windows.
-            string session = ReadStateValue(Path.Combine(logindStateDir, "seats", "seat0"), "ACTIVE");
+            // No seat or no active session (e.g. at the login screen) gives an empty name, as on
+            // Windows.
+            string seat = Path.Combine(logindStateDir, "seats", "seat0");
+            string session = File.Exists(seat) ? ReadStateValue(seat, "ACTIVE") : null;
             return string.IsNullOrEmpty(session) ? "" : ReadStateValue(Path.Combine(logindStateDir, "sessions", session), "USER") ?? "";
         }
         catch (Exception exception)

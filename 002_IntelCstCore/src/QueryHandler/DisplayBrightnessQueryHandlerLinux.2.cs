@@ -2,7 +2,12 @@ namespace Intel.Cst.Core.QueryHandler;
 
 internal partial class DisplayBrightnessQueryHandlerLinux
 {
-    private const string BACKLIGHT_DIRECTORY = "/sys/class/backlight";
+    /// <summary>
+    /// The kernel's backlight class; CST_BACKLIGHT_DIRECTORY points it elsewhere on a machine
+    /// without a panel.
+    /// </summary>
+    private static readonly string BACKLIGHT_DIRECTORY =
+        Environment.GetEnvironmentVariable("CST_BACKLIGHT_DIRECTORY") ?? "/sys/class/backlight";
 
     /// <summary>
     /// Reads the first backlight device as a percentage of its maximum, as the WMI query gives it on
