@@ -31,7 +31,7 @@ public class SettingsTests : IDisposable
     /// LinuxConfigDirectoryManager pointed at the temp folder; the install path holds the shipped
     /// ServiceSettings.json (copied to the output folder).
     /// </summary>
-    private sealed class TempDirectories(string configDir) : IConfigDirectoryManager
+    internal sealed class TempDirectories(string configDir) : IConfigDirectoryManager
     {
         private readonly LinuxConfigDirectoryManager linux = new();
         public string GetLocalServiceConfigurationDirectory() => configDir;

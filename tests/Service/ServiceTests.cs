@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
-using System.Security.AccessControl;
 using Intel.Cst.Client;
 using Intel.Cst.Core;
 using Intel.Cst.Core.Conf;
+using Intel.Cst.Tests.CoreSettings;
 using Intel.Cst.Tests.IpfCoreLibNative;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -19,16 +19,6 @@ namespace Intel.Cst.Tests.Service;
 /// </summary>
 public class ServiceTests
 {
-    private sealed class TempDirectories(string configDir) : IConfigDirectoryManager
-    {
-        private readonly LinuxConfigDirectoryManager linux = new();
-        public string GetLocalServiceConfigurationDirectory() => configDir;
-        public string GetActiveConfigurationDirectory() => configDir;
-        public void CreateConfigurationDirectory(DirectoryInfo configDirInfo) => linux.CreateConfigurationDirectory(configDirInfo);
-        public void AddConfigDirectoryFileSystemSecurity(ref FileSystemSecurity security) => linux.AddConfigDirectoryFileSystemSecurity(ref security);
-        public string GetInstallPath() => linux.GetInstallPath();
-    }
-
     private sealed class Events : IFeatureCallback
     {
         public readonly BlockingCollection<(FeatureType, EventType)> Received = new();
@@ -43,7 +33,7 @@ public class ServiceTests
         string statePath = IpfStubFiles.UseNew("sdk_version = 2.2.10000\nIS_EXTERNAL_MONITOR_CONNECTED = 0\nBIOMETRIC_PRESENCE_SENSOR_INSTANCE = 1\n142 = 1\n111 = 4\n156 = 4\n");
         string configDir = Directory.CreateTempSubdirectory("cst-service-").FullName;
         using IHost host = Program.CreateHostBuilder([])
-            .ConfigureServices(services => services.AddSingleton<IConfigDirectoryManager>(new TempDirectories(configDir)))
+            .ConfigureServices(services => services.AddSingleton<IConfigDirectoryManager>(new SettingsTests.TempDirectories(configDir)))
             .Build();
         await host.StartAsync();
         try
