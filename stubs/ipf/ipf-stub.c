@@ -18,10 +18,14 @@
  *   Platform.Features.TouchPauseScan.PauseTouchScan#RESULT = {"PauseTouchScan":{"Success":true}}
  *                                  answer to ExecuteCommand(path, {"PauseTouchScan": ...})
  * The file is polled; when a line's value changes, every callback registered for that key (a
- * core event code, or an EF event path) is called with the new value. GETs answer the stored
+ * core event code, or an EF event path) is called with the new value. A callback registered for a
+ * key the file holds is called once with its current value at the next poll (the session-terminated
+ * event 1400 only on a change). GETs answer the stored
  * value (3000 when a core or config key is missing, JSON null for a missing EF node). SETs (core
  * commands with a request, set-config, delete-config, EF ExecuteCommand and SetValue_*) store
  * what they are given and append "COMMAND ARGUMENT" to IPF_STUB_LOG (default /tmp/ipf-stub.log).
+ * As on the real platform, SET_DISPLAY_SOFT_BRIGHTNESS also sets the panel: when IPF_STUB_BACKLIGHT
+ * names a backlight device folder, brightness = round(percent * max_brightness / 100) is written.
  */
 #include <pthread.h>
 #include <stdint.h>
@@ -40,7 +44,7 @@
 typedef struct { int used, has_value, in_file; char key[KEY_LEN], value[VAL_LEN], file_value[VAL_LEN]; } entry_t;
 typedef void (*core_cb)(uint64_t, uint32_t, const char *, void *, uint64_t);
 typedef void (*ef_cb)(const char *, const char *, void *);
-typedef struct { int used, ef; uint64_t session, ctx; uint32_t event; void *fn, *ef_ctx; char key[KEY_LEN], participant[KEY_LEN]; } reg_t;
+typedef struct { int used, ef, pending; uint64_t session, ctx; uint32_t event; void *fn, *ef_ctx; char key[KEY_LEN], participant[KEY_LEN]; } reg_t;
 typedef struct { uint32_t type, data_len; void *data; } ipf_data_t;
 typedef struct { uint32_t revision; const char *appName, *appVersion, *appDescription, *appIntro, *serverAddr; char sdkVersion[64]; } session_info_t;
 
@@ -49,10 +53,13 @@ static reg_t regs[MAX_REGS];
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER, reload_mu = PTHREAD_MUTEX_INITIALIZER;
 static pthread_t poller;
 static volatile int polling;
-static char state_path[KEY_LEN], log_path[KEY_LEN];
+static char state_path[KEY_LEN], log_path[KEY_LEN], backlight_path[KEY_LEN];
 static struct stat last_stat;
 static uint64_t next_session;
 static __thread char err_msg[512], err_type[128];
+static reg_t fire[MAX_REGS];
+static char fire_value[MAX_REGS][VAL_LEN];
+static int fires;
 
 static void copy(char *dst, const char *src, size_t n) { snprintf(dst, n, "%s", src ? src : ""); }
 
@@ -105,6 +112,21 @@ static char *trim(char *s)
     return s;
 }
 
+/* Calls the callbacks collected in fire; call with reload_mu held and mu not held. */
+static void call_fired(void)
+{
+    for (int i = 0; i < fires; i++) {
+        if (fire[i].ef) {
+            ((ef_cb)fire[i].fn)(fire[i].key, fire_value[i], fire[i].ef_ctx);
+        } else {
+            uint32_t v = (uint32_t)strtoul(fire_value[i], NULL, 0);
+            ipf_data_t data = { 3 /* UINT32 */, sizeof v, &v };
+            ((core_cb)fire[i].fn)(fire[i].session, fire[i].event, fire[i].participant, &data, fire[i].ctx);
+        }
+    }
+    fires = 0;
+}
+
 /* Re-reads the state file when its time or size changed, then calls the callbacks of the keys whose value changed. */
 static void reload(void)
 {
@@ -115,9 +137,6 @@ static void reload(void)
         || st.st_mtim.tv_nsec != last_stat.st_mtim.tv_nsec || st.st_size != last_stat.st_size)) f = fopen(state_path, "r");
     if (!f) { pthread_mutex_unlock(&reload_mu); return; }
     last_stat = st;
-    static reg_t fire[MAX_REGS];
-    static char fire_value[MAX_REGS][VAL_LEN];
-    int fires = 0;
     char line[KEY_LEN + VAL_LEN];
     pthread_mutex_lock(&mu);
     while (fgets(line, sizeof line, f)) {
@@ -133,36 +152,48 @@ static void reload(void)
         copy(e->value, value, VAL_LEN);
         e->in_file = e->has_value = 1;
         for (int i = 0; i < MAX_REGS; i++)
-            if (regs[i].used && strcmp(regs[i].key, key) == 0 && fires < MAX_REGS) {
+            if (regs[i].used && !regs[i].pending && strcmp(regs[i].key, key) == 0 && fires < MAX_REGS) {
                 fire[fires] = regs[i];
                 copy(fire_value[fires++], value, VAL_LEN);
             }
     }
     pthread_mutex_unlock(&mu);
     fclose(f);
-    for (int i = 0; i < fires; i++) {
-        if (fire[i].ef) {
-            ((ef_cb)fire[i].fn)(fire[i].key, fire_value[i], fire[i].ef_ctx);
-        } else {
-            uint32_t v = (uint32_t)strtoul(fire_value[i], NULL, 0);
-            ipf_data_t data = { 3 /* UINT32 */, sizeof v, &v };
-            ((core_cb)fire[i].fn)(fire[i].session, fire[i].event, fire[i].participant, &data, fire[i].ctx);
+    call_fired();
+    pthread_mutex_unlock(&reload_mu);
+}
+
+/* Calls each callback registered since the last poll once with the current value of its key, when
+ * the state file holds it, as the platform tells a new subscriber the current state. */
+static void call_new(void)
+{
+    pthread_mutex_lock(&reload_mu);
+    pthread_mutex_lock(&mu);
+    for (int i = 0; i < MAX_REGS; i++) {
+        if (!regs[i].used || !regs[i].pending) continue;
+        regs[i].pending = 0;
+        entry_t *e = find(regs[i].key, 0);
+        if (e && e->in_file && e->has_value && fires < MAX_REGS) {
+            fire[fires] = regs[i];
+            copy(fire_value[fires++], e->value, VAL_LEN);
         }
     }
+    pthread_mutex_unlock(&mu);
+    call_fired();
     pthread_mutex_unlock(&reload_mu);
 }
 
 static void *poll_main(void *arg)
 {
     (void)arg;
-    while (polling) { reload(); usleep(100000); }
+    while (polling) { reload(); call_new(); usleep(100000); }
     return NULL;
 }
 
 /* Takes the file paths from the environment, loads the state and starts polling. */
 static void start(void)
 {
-    const char *s = getenv("IPF_STUB_STATE"), *l = getenv("IPF_STUB_LOG");
+    const char *s = getenv("IPF_STUB_STATE"), *l = getenv("IPF_STUB_LOG"), *b = getenv("IPF_STUB_BACKLIGHT");
     pthread_mutex_lock(&mu);
     if (strcmp(state_path, s && *s ? s : "/tmp/ipf-stub.state") != 0) {
         memset(entries, 0, sizeof entries);
@@ -170,6 +201,7 @@ static void start(void)
     }
     copy(state_path, s && *s ? s : "/tmp/ipf-stub.state", KEY_LEN);
     copy(log_path, l && *l ? l : "/tmp/ipf-stub.log", KEY_LEN);
+    copy(backlight_path, b, KEY_LEN);
     pthread_mutex_unlock(&mu);
     reload();
     if (!polling) { polling = 1; pthread_create(&poller, NULL, poll_main, NULL); }
@@ -181,7 +213,8 @@ static int add_reg(int ef, uint64_t session, uint32_t event, const char *key, co
     int i = 0;
     while (i < MAX_REGS && regs[i].used) i++;
     if (i < MAX_REGS) {
-        reg_t r = { 1, ef, session, ctx, event, fn, ef_ctx };
+        /* The session-terminated event 1400 is called on a change only. */
+        reg_t r = { 1, ef, ef || event != 1400, session, ctx, event, fn, ef_ctx };
         copy(r.key, key, KEY_LEN);
         copy(r.participant, participant, KEY_LEN);
         regs[i] = r;
@@ -286,6 +319,20 @@ uint32_t IpfCore_SessionUnregisterEvent(uint64_t session, uint32_t event, const 
     return 0;
 }
 
+/* Sets the backlight device folder named by IPF_STUB_BACKLIGHT to a soft brightness percentage. */
+static void set_panel(const char *percent)
+{
+    char path[KEY_LEN + 32], text[32] = "";
+    if (!backlight_path[0]) return;
+    snprintf(path, sizeof path, "%s/max_brightness", backlight_path);
+    FILE *f = fopen(path, "r");
+    if (!f) return;
+    long max = fgets(text, sizeof text, f) ? strtol(text, NULL, 0) : 0;
+    fclose(f);
+    snprintf(path, sizeof path, "%s/brightness", backlight_path);
+    if ((f = fopen(path, "w"))) { fprintf(f, "%ld\n", (strtol(percent, NULL, 0) * max + 50) / 100); fclose(f); }
+}
+
 /* "execute-primitive IETM SET_X" and "GET_X" share the key X; "*-config welnobex /a/b" use /a/b; others the whole command. */
 uint32_t IpfCore_SessionExecute(uint64_t session, ipf_data_t *cmd, ipf_data_t *req, ipf_data_t *resp)
 {
@@ -308,6 +355,7 @@ uint32_t IpfCore_SessionExecute(uint64_t session, ipf_data_t *cmd, ipf_data_t *r
     if (req) {
         data_to_text(req, arg, sizeof arg);
         set_value(key, arg);
+        if (strcmp(verb, "execute-primitive") == 0 && strcmp(key, "DISPLAY_SOFT_BRIGHTNESS") == 0) set_panel(arg);
     }
     if (req || !resp) log_line(command, arg);
     if (!resp) return 0;

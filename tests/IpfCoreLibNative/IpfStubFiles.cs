@@ -12,7 +12,7 @@ namespace Intel.Cst.Tests.IpfCoreLibNative;
 internal static class IpfStubFiles
 {
     [DllImport("libc", EntryPoint = "setenv")]
-    private static extern int SetNativeEnvironmentVariable(string name, string value, int overwrite);
+    internal static extern int SetNativeEnvironmentVariable(string name, string value, int overwrite);
 
     /// <returns>the path of the new state file, holding <paramref name="state"/></returns>
     public static string UseNew(string state)
