@@ -30,7 +30,7 @@ internal class FeatureCapabilityAggregator : BackgroundService, IAggregator<IFea
     /// Written only by HandleFeatureStateChange under featuresSnapshotLocker. The request handlers
     /// read it without that lock.
     /// </summary>
-    private readonly IDictionary<FeatureType, IFeatureState> featuresSnapshot = new Dictionary<FeatureType, IFeatureState>();
+    private readonly IDictionary<FeatureType, IFeatureState> featuresSnapshot = new ConcurrentDictionary<FeatureType, IFeatureState>();
     private readonly ConcurrentBag<IDisposable> unsubscribers = new();  // thread safe container
 
     private readonly object unsubscriberLock = new();
