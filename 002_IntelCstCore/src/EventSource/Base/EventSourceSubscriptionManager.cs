@@ -64,9 +64,16 @@ internal class EventSourceSubscriptionManager<T> where T : AbstractSensorEvent
         // Whenever we are enabling our first subscription, inform the implementation.
         if (isFirst)
         {
-            // If this throws, the handler stays registered while the upstream subscription may be
-            // missing.
-            await initialSubscription();
+            // If this throws, the handler is removed again so a later registration retries.
+            try
+            {
+                await initialSubscription();
+            }
+            catch
+            {
+                EventTrigger -= handler;
+                throw;
+            }
             logger.LogTrace($"{{ClassName}}.{{MethodName}}() Enabled event", GetType(), nameof(RegisterEventHandler));
         }
 
