@@ -123,6 +123,8 @@ public class FeatureTests
 
         await sensor.Raise(new OnlookerSensorChangeEvent(OnlookerSensorStatus.Valid));
         await faces.Raise(twoFaces);
+        // A second report within the delay waits for the same detection.
+        await faces.Raise(twoFaces);
         await Task.Delay(200);
         Assert.Empty(dims.Sent);
         await WaitFor(() => dims.Sent.Count == 1);

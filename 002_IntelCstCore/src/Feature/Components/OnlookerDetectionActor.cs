@@ -205,7 +205,7 @@ namespace Intel.Cst.Core.Feature.Components
                     try
                     {
                         // check if onlooker detected but options have changed
-                        if (ShouldRefreshDimRequest(options) && !snoozeActive)
+                        if (onlookerDetected && ShouldRefreshDimRequest(options) && !snoozeActive)
                         {
                             logger.LogTrace("OnlookerDetectionActor.StartOnlookerDetection() Applying new options to onlooker detection state.");
                             await TryStartDimming(options, stoppingToken);
