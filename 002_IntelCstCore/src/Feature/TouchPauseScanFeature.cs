@@ -310,6 +310,7 @@ internal class TouchPauseScanFeature : BaseFeature
                         "TouchPauseScanFeature.HandleOsActiveChanged() HuP is not active, unsubscribing from HuP sources...");
                     await screenStateEventSource.UnregisterEventHandler(HandleScreenStateChanged);
                 }
+                await RefreshTouchPauseScan();
             }
             finally
             {
