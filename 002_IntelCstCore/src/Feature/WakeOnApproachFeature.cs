@@ -302,6 +302,7 @@ internal class WakeOnApproachFeature : BaseFeature
             {
                 this.logger.LogTrace($"{nameof(WakeOnApproachFeature)}.{nameof(RefreshSensorSubscription)}() OK to subscribe to event sources - registering (if not registered).");
                 await RegisterEventSources();
+                currentState.PresenceCapable = presenceCapable && !isHupEnabled;
             }
             else
             {
@@ -652,20 +653,27 @@ internal class WakeOnApproachFeature : BaseFeature
     /// </summary>
     private async void HandleWakeOnApproachNotification(object? sender, WakeOnApproachEvent evt)
     {
-        await stateLock.WaitAsync(serviceShutdownToken);
         try
         {
-            if (!isWoaNotificationSent)
+            await stateLock.WaitAsync(serviceShutdownToken);
+            try
             {
-                await actor.SendWakeNotification(serviceShutdownToken);
-                // The flag is set only after a successful send, so a failed send is retried on the
-                // next event.
-                isWoaNotificationSent = true;
+                if (!isWoaNotificationSent)
+                {
+                    await actor.SendWakeNotification(serviceShutdownToken);
+                    // The flag is set only after a successful send, so a failed send is retried on the
+                    // next event.
+                    isWoaNotificationSent = true;
+                }
+            }
+            finally
+            {
+                stateLock.Release();
             }
         }
-        finally
+        catch (Exception e)
         {
-            stateLock.Release();
+            logger.LogError(e, "{ClassName}.{MethodName}() Error sending wake notification: {Exception}", nameof(WakeOnApproachFeature), nameof(HandleWakeOnApproachNotification), e);
         }
     }
     /// <summary>
@@ -839,7 +847,14 @@ internal class WakeOnApproachFeature : BaseFeature
         isHupEnabled = evt.isHupEnabled;
         logger?.LogTrace("{ClassName}.{MethodName}() Hup {Enabled} enabled", nameof(WakeOnApproachFeature), nameof(HandleOsSensingActiveChanged), isHupEnabled ? "is" : "is not");
 
-        await stateLock.WaitAsync(serviceShutdownToken);
+        try
+        {
+            await stateLock.WaitAsync(serviceShutdownToken);
+        }
+        catch (OperationCanceledException)
+        {
+            return; // The service is stopping.
+        }
         try
         {
             // Operating system sensing affects both the subscription and OkToWake, so both are
