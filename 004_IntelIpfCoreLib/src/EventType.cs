@@ -813,6 +813,10 @@ namespace Intel.Ipf.CoreLib
 
             // Get the name of the enum value.
             string name = Enum.GetName(type, value);
+            if (name == null)
+            {
+                return default;
+            }
 
             // Get the IpfTypeAttribute value.
             object[] attributes = type.GetField(name)
@@ -825,8 +829,7 @@ namespace Intel.Ipf.CoreLib
             }
 
             // Gives null for a named member that has no IpfTypeAttribute. A value that is not a
-            // named member makes Enum.GetName return null, and GetField then throws instead of
-            // reaching this line.
+            // named member also gives null, returned above after the name lookup.
             return default;
         }
     }
