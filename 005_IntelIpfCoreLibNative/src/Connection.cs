@@ -31,6 +31,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
     };
     
     private readonly ILoggerFactory logFactory;
+    private readonly bool ownsLogFactory;
     private readonly ILogger logger;
     private readonly ConnectionInitializer initializer;
     private readonly IConnectionOptionsProvider optionsProvider;
@@ -100,6 +101,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
     /// </param>
     public Connection(ILoggerFactory? loggerFactory, IConnectionOptionsProvider? optionsProvider)
     {
+        this.ownsLogFactory = loggerFactory == null;
         if (loggerFactory == null)
         {
             loggerFactory = new NullLoggerFactory();
@@ -579,7 +581,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
             await Teardown(session);
             // Other connect failures surface as cancellations. ReconnectLoop treats them as
             // retryable and tries again after its delay.
-            return await Task.FromCanceled<Session>(cancellationToken);    
+            throw new TaskCanceledException();    
         }
 
         // Register with the session to be notified when we disconnect...
@@ -678,9 +680,9 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
             nameof(Connection), nameof(DisposeAsync));
         
         // Dispose and delete anything that's actually disposable.
-        if (logFactory != null)
+        if (logFactory != null && ownsLogFactory)
         {
-            // Disposes the logger factory, including a caller-supplied one.
+            // Disposes the logger factory only when this connection created it.
             await DisposeResource(logFactory);    
         }
         

@@ -1,5 +1,6 @@
 using Intel.Ipf.CoreLib;
 using Intel.Ipf.CoreLib.Native;
+using Microsoft.Extensions.Logging;
 
 namespace Intel.Cst.Tests.IpfCoreLibNative;
 
@@ -23,6 +24,19 @@ public class ConnectionTests
         File.AppendAllText(statePath, "111 = 1\n");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         Assert.Equal(1u, (await stream.Reader().ReadAsync(timeout.Token)).ToBaseType());
+    }
+
+    [Fact]
+    public async Task DisposeLeavesTheCallersLoggerFactoryInUse()
+    {
+        IpfStubFiles.UseNew("connect = 0\n");
+        using var loggerFactory = new LoggerFactory();
+        var connection = new Connection(loggerFactory, null);
+        await connection.Start();
+
+        await connection.DisposeAsync();
+
+        Assert.NotNull(loggerFactory.CreateLogger<ConnectionTests>());
     }
 
     [Fact]
