@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.Versioning;
 using System.Threading;
@@ -37,6 +38,7 @@ namespace Intel.Cst.Ipc.HelperService
     private readonly Mutex audioProcessStateLock = new Mutex();
     private readonly IAudioStreamSession audioStreamSession;
     private bool audioStreamActive;
+    private readonly ConcurrentDictionary<uint, string> processNames = new ConcurrentDictionary<uint, string>();
     private Intel.Cst.WinAudioApi.AudioSessionManager2Wrapper audioSessionManagerHelper;
 
     public AudioMonitorWindows(
@@ -288,7 +290,7 @@ namespace Intel.Cst.Ipc.HelperService
         manager.AddAudioControl(audioController);
         // Reports the new session's state at once, since it may already be Active before any state
         // change event.
-        OnStateChanged(manager, audioController.GetState);
+        OnStateChanged(audioController, audioController.GetState);
       }
       logger.LogDebug("New audio session created");
     }
@@ -301,8 +303,8 @@ namespace Intel.Cst.Ipc.HelperService
     }
     private void OnStateChanged(object sender, AUDIO_SESSION_STATE newState)
     {
-      // Only session controls are handled here. Calls whose sender is the manager, as
-      // OnSessionCreated makes, fall through with no effect.
+      // Only session controls are handled here. Calls whose sender is the manager fall through
+      // with no effect.
       if (sender.GetType() == typeof(AudioSessionControl2Wrapper))
       {
         AudioSessionControl2Wrapper newAudioSession = (AudioSessionControl2Wrapper)sender;
@@ -310,10 +312,22 @@ namespace Intel.Cst.Ipc.HelperService
         uint processId = newAudioSession.GetProcessID;
         AUDIO_SESSION_STATE thisSessionState = newAudioSession.GetState;
 
-        // Throws if the process has already exited; that exception is outside the try below and
-        // reaches the caller.
-        Process newProcess = Process.GetProcessById(Convert.ToInt32(processId));
-        string processName = newProcess.ProcessName.ToLower();
+        // Process names are cached by id, so a session whose process has already exited is still
+        // matched by the name seen earlier.
+        string processName;
+        try
+        {
+          Process newProcess = Process.GetProcessById(Convert.ToInt32(processId));
+          processName = newProcess.ProcessName.ToLower();
+          processNames[processId] = processName;
+        }
+        catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+        {
+          if (!processNames.TryRemove(processId, out processName))
+          {
+            return;
+          }
+        }
 
         logger.LogDebug("Incoming audio stream with SID: " + sid + ", process name: " + processName);
 
