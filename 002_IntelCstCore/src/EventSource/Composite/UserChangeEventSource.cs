@@ -163,14 +163,21 @@ internal class UserChangeEventSource : BaseEventSource<UserChangeEvent>, IHosted
     }
 
     /// <summary>
-    /// Async void event handler; UpdateUserAndNotifyIfChanged catches its own errors, but a
-    /// cancelled wait would escape from here.
+    /// Async void event handler; UpdateUserAndNotifyIfChanged catches its own errors, and a wait
+    /// cancelled by the service's stop ends here.
     /// </summary>
     private async void OnIpfConnectionChange(bool connected)
     {
         if (connected)
         {
-            await UpdateUserAndNotifyIfChanged(shutdownToken);
+            try
+            {
+                await UpdateUserAndNotifyIfChanged(shutdownToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // The service is stopping.
+            }
         }
     }
 }
