@@ -133,7 +133,7 @@ internal abstract class BaseEventSourceV2<T> : IEventSource<T>, IOptionalEventSo
         {
             // Reports whether any required handler is registered; optional handlers alone give
             // false.
-            return subscriptionManager.IsOptionalEventRegistered();
+            return subscriptionManager.IsEventRegistered();
         }
         finally
         {

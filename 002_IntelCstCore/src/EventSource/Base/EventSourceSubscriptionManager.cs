@@ -127,7 +127,7 @@ internal class EventSourceSubscriptionManager<T> where T : AbstractSensorEvent
         logger.LogTrace($"{{ClassName}}.{{MethodName}}() Removed weak EventHandler!", logType, nameof(UnregisterOptionalEventHandler));
     }
 
-    public bool IsOptionalEventRegistered()
+    public bool IsEventRegistered()
     {
         return EventTrigger != null;
     }
