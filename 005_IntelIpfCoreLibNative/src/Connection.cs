@@ -447,7 +447,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
                     currentSession.SessionTag);
             }
 
-            throw new IpfException("failed to execute '" + command + "'", (long)status);
+            throw new IpfException("failed to execute '" + command + "'", status);
         }
         
         return (ReturnCode) status;

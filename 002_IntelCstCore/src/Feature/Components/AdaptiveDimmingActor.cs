@@ -102,7 +102,7 @@ namespace Intel.Cst.Core.Feature.Components
             await dimActionLock.WaitAsync(cancellationToken);
             try
             {
-                float newRequestBrightnessPct = (float)newRequestBrightness / 100.0f;
+                float newRequestBrightnessPct = newRequestBrightness / 100.0f;
                 // Brightness is a fraction, so a lower value is darker and the dim is only ever
                 // deepened here. For example, a target of 30 gives 0.3, which replaces a held 0.5
                 // request, while a target of 60 leaves it unchanged.

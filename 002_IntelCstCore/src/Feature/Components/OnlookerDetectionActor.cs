@@ -460,7 +460,7 @@ namespace Intel.Cst.Core.Feature.Components
                     }
 
                     // If not, we create an action with the target brightness and the specified wait interval (the default send interval).
-                    DimAction dimAction = new DimAction(this.GetType(), (float)currentOptions.DimTarget / 100.0f, currentOptions.DimmingInterval, clock);
+                    DimAction dimAction = new DimAction(this.GetType(), currentOptions.DimTarget / 100.0f, currentOptions.DimmingInterval, clock);
 
                     // Save so that we can cancel if requested
                     lastDimAction = dimAction;
