@@ -559,7 +559,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
         logger?.Log(LogLevel.Trace, "{0}() = {1}", nameof(Wrapper.IpfCore_SessionConnect), status);
         
         // A connect that succeeded after cancellation is torn down so the session does not leak.
-        if (status == 0 && cancellationToken.IsCancellationRequested) // C: Status_Success
+        if (status == (uint)ReturnCode.Success && cancellationToken.IsCancellationRequested)
         {
             logger?.Log(LogLevel.Error, "Connect Session {0} was cancelled, disconnecting...", session);
             await Teardown(session);
@@ -575,7 +575,7 @@ public class Connection : IConnection, IConnectionMonitor, IAsyncDisposable
             throw new UnauthorizedAccessException();
         }
 
-        if (status != 0)
+        if (status != (uint)ReturnCode.Success)
         {
             logger?.Log(LogLevel.Error, "Connect {0} was cancelled, last returned {1}", session, status);
             await Teardown(session);
