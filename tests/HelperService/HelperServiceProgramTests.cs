@@ -10,7 +10,7 @@ namespace Intel.Cst.Tests.HelperService;
 
 /// <summary>
 /// The helper service program, with its own registrations, against the service's end of the real
-/// helper pipe (IntelCstHelperServicePipe) built from 003. Its applications folder is
+/// helper pipe (IntelCstHelperServicePipe) built from IntelCst. Its applications folder is
 /// $XDG_DATA_HOME/applications, pointed at a temp folder.
 /// </summary>
 [Collection("IntelCstHelperServicePipe")]

@@ -7,7 +7,7 @@ namespace Intel.Cst.Tests.IntelCst;
 
 /// <summary>
 /// ClientBackendLink over the real user client pipe (IntelCstServicePipe) to a server built from
-/// 003's own server classes. The pipe name is fixed, so these tests share one collection.
+/// IntelCst's own server classes. The pipe name is fixed, so these tests share one collection.
 /// </summary>
 [Collection("IntelCstServicePipe")]
 public class ClientBackendLinkPipeTests
