@@ -5,6 +5,7 @@ using Intel.Cst.Core.Action;
 using Intel.Cst.Core.ActionHandler;
 using Intel.Cst.Core.Conf;
 using Intel.Cst.Core.EventSource;
+using Intel.Cst.Core.Feature;
 using Intel.Cst.Core.SensorEvent;
 using Intel.Cst.Ipc;
 using Microsoft.Extensions.DependencyInjection;
@@ -144,5 +145,19 @@ public class SettingsTests : IDisposable
         Assert.NotEqual(1111, (await GetLockOptions(service, "alice")).PreDimInterval);
         Assert.Equal(1, new Mono.Unix.UnixFileInfo(UserFile("alice")).LinkCount);
         Assert.Equal("{\"lockFeatures\":{\"PreDimInterval\":1111}}", File.ReadAllText(outside));
+    }
+
+    [Fact]
+    public async Task OptionsChangedInPlaceAndSavedBack_ReachTheListener()
+    {
+        var options = new ConfigProvider<WalkAwayLockFeature.Options>(new ConfigHolder());
+        using var listener = options.GetChangeListener();
+        await listener.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        var current = options.GetConfig();
+        current.PreDimInterval = 4321;
+
+        options.SaveConfig(current);
+
+        Assert.Equal(4321, (await listener.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10))).PreDimInterval);
     }
 }

@@ -84,7 +84,8 @@ namespace Intel.Cst.Core.Conf
                 bool newKey = false;
 
                 // A new key stores and publishes the value. A value that differs by T's Equals
-                // replaces it and publishes. An equal value changes nothing, so listeners get no
+                // replaces it and publishes, as does the stored instance itself, which may have
+                // been changed in place. An equal value changes nothing, so listeners get no
                 // event for unchanged saves.
                 if (!confMap.TryGetValue(key, out var item))
                 {
@@ -96,7 +97,7 @@ namespace Intel.Cst.Core.Conf
                     };
                     newKey = true;
                 }
-                else if (!item.Val.Equals(config))
+                else if (ReferenceEquals(item.Val, config) || !item.Val.Equals(config))
                 {
                     item.Val = config;
                     newKey = true;
